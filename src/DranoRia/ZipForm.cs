@@ -329,23 +329,9 @@ namespace DranoRia
 
             foreach (ZipWriteItem one in got)
             {
-                string name = one.Name;
-                // Names are compared case-insensitively. A clash gets a numbered suffix: "a.txt"
-                // becomes "a (2).txt", and folder "photos/" becomes "photos (2)/". If every suffix
-                // from 2 to 998 is taken, the original name is kept.
-                if (have.Contains(name))
-                {
-                    bool isDir = name.EndsWith("/");
-                    string raw = isDir ? name.Substring(0, name.Length - 1) : name;
-                    string ext = isDir ? "" : Path.GetExtension(raw);
-                    string baseName = isDir ? raw : Path.GetFileNameWithoutExtension(raw);
-                    for (int i = 2; i < 1000; i++)
-                    {
-                        string cand = baseName + " (" + i + ")" + ext + (isDir ? "/" : "");
-                        if (!have.Contains(cand)) { name = cand; break; }
-                    }
-                    one.Name = name;
-                }
+                // A clash gets a numbered suffix, as ZipOps.UniqueName describes.
+                string name = ZipOps.UniqueName(one.Name, have);
+                one.Name = name;
                 // The chosen name is recorded right away, so later items in the same batch also
                 // avoid it.
                 have.Add(name);
