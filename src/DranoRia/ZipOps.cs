@@ -144,15 +144,11 @@ public static class ZipOps {
         long dataStart = s.Position;
         if (!it.IsDir) {
             using (FileStream src = new FileStream(it.Source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
-                Stream outS = method == 8 ? new DeflateStream(s, level, true) : (Stream)s;
-                byte[] buf = new byte[81920];
-                int n;
-                while ((n = src.Read(buf, 0, buf.Length)) > 0) {
-                    crc = ZipCrc.Update(crc, buf, 0, n);
-                    size += n;
-                    outS.Write(buf, 0, n);
+                if (method == 8) {
+                    using (DeflateStream z = new DeflateStream(s, level, true)) crc = ZipCrc.Copy(src, z, out size);
+                } else {
+                    crc = ZipCrc.Copy(src, s, out size);
                 }
-                if (outS != s) outS.Dispose();
             }
         }
         long packed = s.Position - dataStart;
@@ -165,7 +161,6 @@ public static class ZipOps {
 
         ZipReader.W32(cd, 0x02014B50);
         ZipReader.W16(cd, 0x0A14);           // 由 Windows NTFS 写出，2.0；解压方据此不把 UTF-8 名当 OEM 码页
-
         ZipReader.W16(cd, 20);
         ZipReader.W16(cd, 0x0800);
         ZipReader.W16(cd, method);
