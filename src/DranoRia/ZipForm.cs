@@ -25,6 +25,7 @@ namespace DranoRia
         private ProgressBar _unBar;
         private Label _unStatus;
         private List<ZipItem> _entries = new List<ZipItem>();
+        private string _autoDest = "", _autoZip = "";
 
         public ZipForm()
         {
@@ -547,8 +548,13 @@ namespace DranoRia
             }
             _entryList.EndUpdate();
 
-            if (_destPath.Text.Trim().Length == 0)
-                _destPath.Text = DefaultDest(path);
+            // A folder picked or typed by the user stays; one filled in for another zip follows
+            // this one.
+            if (_destPath.Text.Trim().Length == 0 || (_destPath.Text == _autoDest && path != _autoZip))
+            {
+                _destPath.Text = _autoDest = DefaultDest(path);
+                _autoZip = path;
+            }
 
             // The file count is all entries minus folder entries.
             _unStatus.Text = "包内有 " + (items.Count - dirs) + " 个文件" + (dirs > 0 ? "、" + dirs + " 个文件夹" : "") + "，原始大小 " + ZipOps.SizeText(total);
@@ -599,7 +605,7 @@ namespace DranoRia
             if (_entries.Count == 0) return;
 
             string dest = _destPath.Text.Trim();
-            if (dest.Length == 0) { dest = DefaultDest(path); _destPath.Text = dest; }
+            if (dest.Length == 0) { dest = DefaultDest(path); _destPath.Text = _autoDest = dest; _autoZip = path; }
 
             int enc = 0;
             foreach (ZipItem one in _entries) if (one.Encrypted) enc++;

@@ -119,6 +119,9 @@ public class ZipFormTests {
             Assert.Equal(new[] { "文件夹", "文件", "带密码", "压缩方式 12", "文件" }, Column(list, 3));
             Assert.Equal("包内有 4 个文件、1 个文件夹，原始大小 20 B", Get<Label>(f, "_unStatus").Text);
             Assert.Equal(Path.Combine(dir, "mixed"), Get<TextBox>(f, "_destPath").Text);
+            File.Copy(zip, Path.Combine(dir, "other.zip"));
+            Call(f, "LoadZip", Path.Combine(dir, "other.zip"));
+            Assert.Equal(Path.Combine(dir, "other"), Get<TextBox>(f, "_destPath").Text);
         }
     }
 
