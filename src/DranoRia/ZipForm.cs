@@ -622,9 +622,9 @@ namespace DranoRia
             string decErr;
             int skipped;
             int done = ZipReader.ExtractAll(path, dest, _skipExisting.Checked, out decErr, out skipped,
-                delegate(int a, int b, string name)
+                delegate(int index, int total, string name)
                 {
-                    int pct = b == 0 ? 100 : (int)(a * 100.0 / b);
+                    int pct = total == 0 ? 100 : (int)(index * 100.0 / total);
                     if (pct < 0) pct = 0;
                     if (pct > 100) pct = 100;
                     _unBar.Value = pct;

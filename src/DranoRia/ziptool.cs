@@ -218,7 +218,6 @@ public static class ZipSelfTest {
         ushort date = 0x5021, time = 0;   // 2020-01-01 00:00:00
         using (FileStream s = new FileStream(path, FileMode.Create, FileAccess.Write)) {
             // 本地头
-            long localStart = 0;
             ZipReader.W32(s, 0x04034B50);
             ZipReader.W16(s, 20);
             ZipReader.W16(s, 0);                 // 标志位
@@ -252,7 +251,7 @@ public static class ZipSelfTest {
             ZipReader.W16(s, 0);
             ZipReader.W32(s, 32);               // 外部属性（普通文件）
             // The only entry starts at offset 0, at the head of the file.
-            ZipReader.W32(s, localStart);
+            ZipReader.W32(s, 0);
             s.Write(nameBytes, 0, nameBytes.Length);
             // EOCD
             long eocd = s.Position;
@@ -295,10 +294,10 @@ internal static class Program {
         if (args != null && args.Length >= 3 && args[0] == "--extract") {
             string err;
             int skip;
-            int c = ZipReader.ExtractAll(args[1], args[2], false, out err, out skip, null);
+            int extracted = ZipReader.ExtractAll(args[1], args[2], false, out err, out skip, null);
             // Returns 0 when at least one file came out, even if errors were reported; code 4 only
             // when nothing was extracted and an error text exists.
-            Environment.Exit(c > 0 || err.Length == 0 ? 0 : 4);
+            Environment.Exit(extracted > 0 || err.Length == 0 ? 0 : 4);
             return;
         }
         Application.EnableVisualStyles();
